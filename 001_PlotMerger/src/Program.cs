@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+
+using System.Windows.Forms;
+
+namespace Plot_Merger
+{
+    static class Program
+    {
+        /// <summary>
+        /// 应用程序的主入口点。
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            string str = @System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+            str += @"\MSteel_Temp";
+            string appdata = Environment.GetEnvironmentVariable("APPDATA");
+            appdata += @"\MSteel\MSteel_Temp";
+            string output = str + @"\0.pdf";
+            string ni = get_str(appdata, ".tmpnum");
+            // The page count is the name of the ".tmpnum" marker file, so a missing marker gives
+            // an empty string and Parse throws.
+            int n = int.Parse(ni);
+            if (n <= 0) return;
+            string[] sourse = new string[n];
+            string[] name = new string[n];
+            for (int i = 0; i < n; i++)
+            {
+                int j = i + 1;
+                sourse[i] = str + @"\" + j.ToString() + ".pdf";
+                ni = get_str(appdata,".tmp" + j.ToString());
+                // A sheet without a title marker stops the run before any output is written.
+                if (ni.Length <= 0) return;
+                name[i] = ni;
+            }
+            MergePdfFiles(sourse, name, output);
+        }
+        static string get_str(string path, string suffix)
+        {
+            string str = "";
+            DirectoryInfo directoryInfo = new DirectoryInfo(path);
+
+            FileInfo[] files = directoryInfo.GetFiles("*" + suffix);
+            for (int i = 0; i < files.Length; i++)
+            {
+                // The title is the file name with the suffix removed, lower-cased first, so a
+                // suffix written in upper case is still removed. Only the first match is used;
+                // with none, an empty string comes back.
+                str = files[i].Name.ToLower().Replace(suffix, System.String.Empty);
+                break;
+            }
+            return str;
+        }
+        static void MergePdfFiles(string[] sourcePdfs, string[] names, string outputPdf)
+        {
+            PdfReader reader = null;
+            Document doc = new Document();
+            PdfImportedPage page = null;
+            PdfCopy pdfCpy = null;
+            int pageCount = 0;
+            List<Dictionary<string, object>> bookmark = new List<Dictionary<string, object>>();
+            for (int fileCounter = 0; fileCounter <= sourcePdfs.GetUpperBound(0); fileCounter++)
+            {
+                try
+                {
+                    reader = new PdfReader(sourcePdfs[fileCounter]);
+                }
+                catch
+                {
+                    // Closing and deleting undoes a partly written output, so no broken merged
+                    // file is left behind.
+                    doc.Close();
+                    File.Delete(outputPdf);
+                    MessageBox.Show("文件< " + sourcePdfs[fileCounter] + " >出错，无法合并!\n\n可能原因：\n\n      1、该文件生成出错\n\n      2、电脑上装有加密软件，导致该文件被加密", "MPR4提示");
+                    return;
+                }
+                reader.ConsolidateNamedDestinations();
+                int numberOfPages = reader.NumberOfPages;
+                if (fileCounter == 0)
+                {
+                    // Only the first sheet creates the output file, and its first page's size and
+                    // rotation become the document's page size.
+                    doc = new Document(reader.GetPageSizeWithRotation(1));
+                    pdfCpy = new PdfCopy(
+                        doc,
+                        new FileStream(outputPdf, FileMode.Create)
+                        );
+                    doc.Open();
+                }
+                for (int pageCounter = 1; pageCounter <= numberOfPages; pageCounter++)
+                {
+                    page = pdfCpy.GetImportedPage(reader, pageCounter);
+                    pdfCpy.AddPage(page);
+
+                    pageCount++;
+                    Dictionary<string, object> level = new Dictionary<string, object>();
+                    level.Add("Action", "GoTo");
+                    level.Add("Title", names[fileCounter]);
+                    // Each copied page gets its own outline entry under its sheet's title; "Page"
+                    // holds the 1-based output page and " Fit" so the viewer fits it on open, e.g.
+                    // sheet 2 after a 3-page sheet 1 starts at "4 Fit".
+                    level.Add("Page", pageCount + " Fit");
+                    bookmark.Add(level);
+                }
+                reader.Close();
+            }
+            pdfCpy.Outlines = bookmark;
+            // The outline panel opens by default.
+            pdfCpy.ViewerPreferences = PdfWriter.PageModeUseOutlines;
+            doc.Close();
+        }
+    }
+}
