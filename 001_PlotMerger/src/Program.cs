@@ -63,7 +63,7 @@ namespace Plot_Merger
             PdfImportedPage page = null;
             PdfCopy pdfCpy = null;
             int pageCount = 0;
-            List<Dictionary<string, object>> bookmark = new List<Dictionary<string, object>>();
+            List<System.util.INullValueDictionary<string, object>> bookmark = new List<System.util.INullValueDictionary<string, object>>();
             for (int fileCounter = 0; fileCounter <= sourcePdfs.GetUpperBound(0); fileCounter++)
             {
                 try
@@ -98,7 +98,7 @@ namespace Plot_Merger
                     pdfCpy.AddPage(page);
 
                     pageCount++;
-                    Dictionary<string, object> level = new Dictionary<string, object>();
+                    System.util.NullValueDictionary<string, object> level = new System.util.NullValueDictionary<string, object>();
                     level.Add("Action", "GoTo");
                     level.Add("Title", names[fileCounter]);
                     // Each copied page gets its own outline entry under its sheet's title; "Page"
