@@ -128,6 +128,15 @@ public class PlotMergerTests : IDisposable
     }
 
     [Fact]
+    public void Merger002_ZeroCount_ExitsWithoutOutput()
+    {
+        Settings002();
+
+        Assert.Equal(0, Run("002_PlotMerger"));
+        Assert.False(File.Exists(Path.Combine(dir, "out.pdf")));
+    }
+
+    [Fact]
     public void Merger002_UnreadableSource_ShowsMessageAndWritesNothing()
     {
         MakePdf(Path.Combine(dir, "a.pdf"), (300, 400));

@@ -20,8 +20,8 @@ namespace Plot_Merger
             // then that many pairs of source path and bookmark title.
             StreamReader stmp = new StreamReader(fstmp, Encoding.GetEncoding("gb2312"));
             string outputPdf = stmp.ReadLine();
-            // A non-numeric count throws here. A count of zero gives empty arrays, and an output
-            // with no pages is still saved.
+            // A non-numeric count throws here. A count of zero gives empty arrays, and no output
+            // is saved, as a document with no pages can't be.
             int numberOutput = Int32.Parse(stmp.ReadLine());
             string[] filenames = new string[numberOutput];
             string[] outlines = new string[numberOutput];
@@ -71,7 +71,7 @@ namespace Plot_Merger
             }
 
             //保存，并清理内存
-            outputDocument.Save(outputPdf);
+            if (outputDocument.PageCount > 0) outputDocument.Save(outputPdf);
             outputDocument.Close();
         }
 
