@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.util;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -17,7 +18,7 @@ namespace Plot_Merger
         [STAThread]
         static void Main(string[] args)
         {
-            string str = @System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+            string str = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             str += @"\MSteel_Temp";
             string appdata = Environment.GetEnvironmentVariable("APPDATA");
             appdata += @"\MSteel\MSteel_Temp";
@@ -51,7 +52,7 @@ namespace Plot_Merger
                 // The title is the file name with the suffix removed, lower-cased first, so a
                 // suffix written in upper case is still removed. Only the first match is used;
                 // with none, an empty string comes back.
-                str = files[i].Name.ToLower().Replace(suffix, System.String.Empty);
+                str = files[i].Name.ToLower().Replace(suffix, String.Empty);
                 break;
             }
             return str;
@@ -63,7 +64,7 @@ namespace Plot_Merger
             PdfImportedPage page = null;
             PdfCopy pdfCpy = null;
             int pageCount = 0;
-            List<System.util.INullValueDictionary<string, object>> bookmark = new List<System.util.INullValueDictionary<string, object>>();
+            List<INullValueDictionary<string, object>> bookmark = new List<INullValueDictionary<string, object>>();
             for (int fileCounter = 0; fileCounter <= sourcePdfs.GetUpperBound(0); fileCounter++)
             {
                 try
@@ -98,7 +99,7 @@ namespace Plot_Merger
                     pdfCpy.AddPage(page);
 
                     pageCount++;
-                    System.util.NullValueDictionary<string, object> level = new System.util.NullValueDictionary<string, object>();
+                    NullValueDictionary<string, object> level = new NullValueDictionary<string, object>();
                     level.Add("Action", "GoTo");
                     level.Add("Title", names[fileCounter]);
                     // Each copied page gets its own outline entry under its sheet's title; "Page"
