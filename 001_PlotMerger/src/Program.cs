@@ -18,32 +18,32 @@ namespace Plot_Merger
         [STAThread]
         static void Main(string[] args)
         {
-            string str = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            str += @"\MSteel_Temp";
-            string appdata = Environment.GetEnvironmentVariable("APPDATA");
-            appdata += @"\MSteel\MSteel_Temp";
-            string output = str + @"\0.pdf";
-            string ni = get_str(appdata, ".tmpnum");
-            // The page count is the name of the ".tmpnum" marker file, so a missing marker gives
+            string sheetFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            sheetFolder += @"\MSteel_Temp";
+            string markerFolder = Environment.GetEnvironmentVariable("APPDATA");
+            markerFolder += @"\MSteel\MSteel_Temp";
+            string output = sheetFolder + @"\0.pdf";
+            string marker = GetMarkerName(markerFolder, ".tmpnum");
+            // The sheet count is the name of the ".tmpnum" marker file, so a missing marker gives
             // an empty string and Parse throws.
-            int n = int.Parse(ni);
+            int n = int.Parse(marker);
             if (n <= 0) return;
-            string[] sourse = new string[n];
-            string[] name = new string[n];
+            string[] sources = new string[n];
+            string[] names = new string[n];
             for (int i = 0; i < n; i++)
             {
                 int j = i + 1;
-                sourse[i] = str + @"\" + j.ToString() + ".pdf";
-                ni = get_str(appdata,".tmp" + j.ToString());
+                sources[i] = sheetFolder + @"\" + j.ToString() + ".pdf";
+                marker = GetMarkerName(markerFolder,".tmp" + j.ToString());
                 // A sheet without a title marker stops the run before any output is written.
-                if (ni.Length <= 0) return;
-                name[i] = ni;
+                if (marker.Length <= 0) return;
+                names[i] = marker;
             }
-            MergePdfFiles(sourse, name, output);
+            MergePdfFiles(sources, names, output);
         }
-        static string get_str(string path, string suffix)
+        static string GetMarkerName(string path, string suffix)
         {
-            string str = "";
+            string name = "";
             DirectoryInfo directoryInfo = new DirectoryInfo(path);
 
             FileInfo[] files = directoryInfo.GetFiles("*" + suffix);
@@ -52,10 +52,10 @@ namespace Plot_Merger
                 // The title is the file name with the suffix removed, lower-cased first, so a
                 // suffix written in upper case is still removed. Only the first match is used;
                 // with none, an empty string comes back.
-                str = files[i].Name.ToLower().Replace(suffix, String.Empty);
+                name = files[i].Name.ToLower().Replace(suffix, String.Empty);
                 break;
             }
-            return str;
+            return name;
         }
         static void MergePdfFiles(string[] sourcePdfs, string[] names, string outputPdf)
         {
