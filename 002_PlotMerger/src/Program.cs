@@ -43,12 +43,12 @@ namespace Plot_Merger
             for (int i = 0; i <= sourcePdfs.GetUpperBound(0); i++)
             {
                 //读入需要合并的文件
-                PdfDocument Document1;
+                PdfDocument inputDocument;
                 try
                 {
                     // Import mode is what lets AddPage copy pages from this document into
                     // outputDocument.
-                    Document1 = PdfReader.Open(sourcePdfs[i], PdfDocumentOpenMode.Import);
+                    inputDocument = PdfReader.Open(sourcePdfs[i], PdfDocumentOpenMode.Import);
                 }
                 catch
                 {
@@ -60,14 +60,14 @@ namespace Plot_Merger
                 }
 
                 //输入新的PDF文件
-                PdfPage page = Document1.Pages[0];
+                PdfPage page = inputDocument.Pages[0];
                 // Only the first page of each source is taken. Its bookmark below uses names[i],
                 // so titles pair with files by index.
                 PdfPage outputPage = outputDocument.AddPage(page);
                 outputDocument.Outlines.Add(names[i], outputPage, true, PdfOutlineStyle.Regular, XColors.Black);
 
                 //关闭文件
-                Document1.Close();
+                inputDocument.Close();
             }
 
             //保存，并清理内存
